@@ -1,0 +1,47 @@
+using log4net;
+using Microsoft.Office.Interop.Excel;
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Threading;
+
+namespace MiteFen.Dependents {
+	/// <summary>
+	/// Makes every hidden or very hidden sheet visible on construction and restores each sheet's
+	/// recorded visibility on Dispose.
+	/// </summary>
+	class UnhideSheets : IDisposable {
+		static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+		readonly List<Tuple<XlSheetVisibility, Worksheet>> _unhidden = new List<Tuple<XlSheetVisibility, Worksheet>>();
+
+		public bool HitProblems { get; private set; }
+
+		public UnhideSheets(CancellationToken ct) {
+			foreach (Worksheet ws in GL.ExcelApp.ActiveWorkbook.Worksheets) {
+				ct.ThrowIfCancellationRequested();
+				var original = ws.Visible;
+				if (original != XlSheetVisibility.xlSheetVisible) {
+					try {
+						ws.Visible = XlSheetVisibility.xlSheetVisible;
+						// Only sheets actually unhidden are recorded, so Dispose never changes
+						// sheets that were visible or failed to unhide.
+						_unhidden.Add(new Tuple<XlSheetVisibility, Worksheet>(original, ws));
+					}
+					catch {
+						HitProblems = true;
+					}
+				}
+			}
+		}
+
+		public void Dispose() {
+			try {
+				foreach (var i in _unhidden) {
+					i.Item2.Visible = i.Item1;
+				}
+			} catch (Exception ex) {
+				log.Error("Exception while rehiding sheets", ex);
+			}
+		}
+	}
+}
