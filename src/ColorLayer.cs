@@ -1,5 +1,4 @@
 using System;
-using artefacts;
 
 namespace MiteFen {
 	/// <summary>

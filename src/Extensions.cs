@@ -13,7 +13,7 @@ using Rectangle = System.Drawing.Rectangle;
 
 namespace MiteFen
 {
-	internal static class Helpers
+	internal static partial class Helpers
 	{
 		public static Comparison InverseComparison(Comparison comp)
 		{
@@ -260,7 +260,7 @@ namespace MiteFen
 
 		public static string RangeDisplayLocation(Range range, RangeDisplayOption option)
 		{
-			if(option == RangeDisplayOption.Simple)
+			if(option == RangeDisplayOption.LocalToSheet)
 				return range.get_Address(false, false, XlReferenceStyle.xlA1, false);
 			string location = range.get_Address(false, false, XlReferenceStyle.xlA1, true);
 			// Remove [Workbook] prefix
@@ -452,7 +452,7 @@ namespace MiteFen
 		};
 
 		// returns null for empty or white-space strings
-		public static string WhiteSpaceAsNull(string s)
+		public static string WhiteSpaceAsNull(this string s)
 		{
 			return String.IsNullOrWhiteSpace(s) ? null : s;
 		}

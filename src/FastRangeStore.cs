@@ -438,9 +438,7 @@ namespace MiteFen
             // Ranges are searched in dictionary enumeration order, not sheet or address order, so
             // with several matches the result depends on that order.
             foreach (var fastRange in Ranges)
-                foreach (var cell in fastRange.Cells(
-                					skipEmpty: false, 
-                					areaOrder: true))
+                foreach (var cell in fastRange.Cells(readValues: true))
                     {
                     if (criteria.IsMatch(cell.Value))
                         // We found a match...

@@ -501,7 +501,7 @@ namespace MiteFen
 
                             // Create explorer and/or dependent launch parameters from selection
                             LaunchType launchType = (command == Command.ExplorePrecedents) ?
-                                LaunchType.Precendents : LaunchType.Dependents;
+                                LaunchType.Precedents : LaunchType.Dependents;
                             launchParams = new SelectionLaunch(launchType);
                         }
                         else

@@ -1,5 +1,4 @@
 using Excel = Microsoft.Office.Interop.Excel;
-using artefacts;
 
 namespace MiteFen {
 	/// <summary>

@@ -1,4 +1,3 @@
-using artefacts;
 using System;
 using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;

@@ -40,14 +40,14 @@ namespace MiteFen {
 				// as a single source.
 				if (!SingleCellPrecendents && activeCellArray != null) {
 					FastRange fr = new FastRange(activeCellArray);
-					artefacts.FastRangeStore frs = new artefacts.FastRangeStore(Selection);
+					FastRangeStore frs = new FastRangeStore(Selection);
 					SingleCellPrecendents = frs.Ranges.All(sr => fr.Rectangle.Contains(sr.Rectangle));
 				}
 				if(SingleCellPrecendents && activeCellArray != null) {
 					Selection = activeCellArray;
 				}
 			}
-			Sources = new artefacts.FastRangeStore(Selection);
+			Sources = new FastRangeStore(Selection);
 		}
 	}
 }

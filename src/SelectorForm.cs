@@ -186,6 +186,14 @@ namespace MiteFen
 			return true;
 		}
 
+		protected virtual void ReadSettings()
+		{
+		}
+
+		protected virtual void SaveSettings(bool saveLocation)
+		{
+		}
+
 		private void InitializeComponent()
 		{
 			this.SuspendLayout();

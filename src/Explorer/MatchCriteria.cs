@@ -144,7 +144,7 @@ namespace MiteFen.Explorer
 				// Error codes are tried before numbers, dates and booleans, so text that names an
 				// error is always matched as an error.
 				CVErr errCode = Helpers.CVErrFromString( matchString );
-				if (errCode != CVErr.xlErrNone)
+				if (errCode != CVErr.None)
 				{
 					_type = MatchType.MatchCVError;
 					_match = Helpers.CVErrorToInt32( errCode );
@@ -227,7 +227,7 @@ namespace MiteFen.Explorer
 			// invalid, so nothing matches.
 			if ( criteria is Int32 || _style != MatchStyle.FormulaComparison )
 			{
-				if (Helpers.CVError( criteria ) != CVErr.xlErrNone)
+				if (Helpers.CVError( criteria ) != CVErr.None)
 				{
 					_type = MatchType.MatchCVError;
 					_match = criteria;

@@ -25,7 +25,7 @@ namespace MiteFen.Licensing {
       ServicePointManager.SecurityProtocol &= ~SecurityProtocolType.Ssl3;
 
       _client = new HttpClient {
-        BaseAddress = new Uri("http://www.licence-server.example/api/".Replace("http:", "https:"))
+        BaseAddress = new Uri(GL.GetApplicationRegistryValueLMCU("LicenceServer") as string ?? "http://www.licence-server.example/api/".Replace("http:", "https:"))
       };
       _client.DefaultRequestHeaders.Accept.Clear();
       _client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));

@@ -1,0 +1,10 @@
+namespace MiteFen.Licensing
+{
+	public enum ELicenceStatus
+	{
+		NotActivated,
+		Invalid,
+		Expired,
+		Activated
+	}
+}
