@@ -7,7 +7,7 @@ export MONO_IOMAP=all
 dotnet build MiteFen.sln -nologo -v q || exit 1
 runner=$(ls "$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 rm -f bin/TestResults.xml
-xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" bin/MiteFen.Tests.dll -noshadow -parallel none -xml bin/TestResults.xml
+timeout 1800 xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" bin/MiteFen.Tests.dll -noshadow -parallel none -xml bin/TestResults.xml
 status=$?
 if [ -f bin/TestResults.xml ]; then
   passed=$(grep -o 'passed="[0-9]*"' bin/TestResults.xml | head -1 | grep -o '[0-9]*')

@@ -326,6 +326,12 @@ namespace MiteFen.Dependents
                         definedName = book.Names.Item(name, Type.Missing, Type.Missing);
                     }
                     catch { }
+                    // Another sheet's own name does not count here, only the workbook's.
+                    if (definedName != null && !(definedName.Parent is Workbook))
+                    {
+                        definedName = book.Names.Cast<Name>().FirstOrDefault(n =>
+                            n.Parent is Workbook && string.Equals(n.Name, name, StringComparison.OrdinalIgnoreCase));
+                    }
                 }
                 try
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Reflection;
@@ -100,8 +101,18 @@ namespace MiteFen.Update
                     string.Format("Lormevia Explorer {0} is available (this is version {1}).\n\nDownload it now?", newest.ToText(), GL.ApplicationVersion.ToText()),
                     Title, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
             {
-                Process.Start(download);
-                GL.AlreadyUpdated = true;
+                try
+                {
+                    Process.Start(download);
+                    GL.AlreadyUpdated = true;
+                }
+                catch (Win32Exception ex)
+                {
+                    // No program opens the address (no browser): the user can still take it by hand.
+                    log.Error("Could not open the download", ex);
+                    MessageBox.Show(GL.ExcelWindow, string.Format("Could not open the download address:\n{0}\n\n{1}", download, ex.Message),
+                        Title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                }
             }
             return true;
         }

@@ -50,6 +50,7 @@ namespace Lormevia.Controls.ColorPicker
         public CustomToolStripSplitButton()
         {
             Window = new ColorDialog { AnyColor = true, FullOpen = true };
+            if (DropDown is ToolStripDropDownMenu menu) menu.ShowImageMargin = false;
             var palette = new PaletteControl(Palette);
             palette.Picked += (s, c) => { DropDown.Close(); Select(c); };
             DropDownItems.Add(new ToolStripControlHost(palette) { AutoSize = false, Size = palette.Size, Margin = Padding.Empty });

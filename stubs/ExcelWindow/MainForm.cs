@@ -45,6 +45,9 @@ namespace ExcelWindow
         private string _selectionShown;
         private bool _syncing;
         private int _refreshPending;
+        // Excel's active cell stays where a Shift+click or a drag started.
+        private DataGridViewCell _anchor;
+        private DataGridViewCell _dragFrom;
 
         private class CellView
         {
@@ -74,6 +77,9 @@ namespace ExcelWindow
             _grid.CellValueNeeded += (s, e) => e.Value = CellAt(e.RowIndex + 1, e.ColumnIndex + 1).Text;
             _grid.CellFormatting += GridCellFormatting;
             _grid.SelectionChanged += GridSelectionChanged;
+            _grid.CellMouseDown += GridCellMouseDown;
+            _grid.CellMouseEnter += GridCellMouseEnter;
+            _grid.MouseUp += (s, e) => _dragFrom = null;
             _grid.KeyDown += GridKeyDown;
 
             Panel formulaBar = new Panel { Dock = DockStyle.Top, Height = _formulaBox.PreferredHeight };
@@ -131,7 +137,11 @@ namespace ExcelWindow
                 else if (control.Kind == "button")
                 {
                     Button button = new Button { AutoSize = true, FlatStyle = FlatStyle.System };
-                    button.Click += (s, e) => control.Click();
+                    button.Click += (s, e) =>
+                    {
+                        _grid.Focus();
+                        control.Click();
+                    };
                     _buttons.Add(control, button);
                     _ribbon.Controls.Add(button);
                 }
@@ -268,7 +278,7 @@ namespace ExcelWindow
             try
             {
                 Excel.Range active = _sheet.ActiveCell;
-                _grid.CurrentCell = _grid[active.Column - 1, active.Row - 1];
+                _grid.CurrentCell = _anchor = _grid[active.Column - 1, active.Row - 1];
                 _grid.ClearSelection();
                 foreach (Excel.Range area in _sheet.Selection.Areas)
                 {
@@ -307,13 +317,49 @@ namespace ExcelWindow
             List<Tuple<int, int>> cells = _grid.SelectedCells.Cast<DataGridViewCell>()
                 .Select(c => Tuple.Create(c.RowIndex + 1, c.ColumnIndex + 1)).ToList();
             _sheet.Range[AddressOf(cells)].Select();
-            DataGridViewCell current = _grid.CurrentCell;
-            if (current != null && current.Selected)
+            if ((ModifierKeys & Keys.Shift) == 0 || _anchor == null || !_anchor.Selected)
             {
-                _sheet.Range[Address(current.RowIndex + 1, current.ColumnIndex + 1)].Activate();
+                _anchor = _grid.CurrentCell;
+            }
+            if (_anchor != null && _anchor.Selected)
+            {
+                _sheet.Range[Address(_anchor.RowIndex + 1, _anchor.ColumnIndex + 1)].Activate();
             }
             _selectionShown = SelectionKey();
             ShowFormula();
+        }
+
+        // The grid of Mono selects no block by dragging: the block from the cell pressed to the
+        // cell under the mouse is selected here.
+        private void GridCellMouseDown(object sender, DataGridViewCellMouseEventArgs e)
+        {
+            bool plain = e.Button == MouseButtons.Left && (ModifierKeys & (Keys.Shift | Keys.Control)) == 0;
+            _dragFrom = plain && e.RowIndex >= 0 && e.ColumnIndex >= 0 ? _grid[e.ColumnIndex, e.RowIndex] : null;
+        }
+
+        private void GridCellMouseEnter(object sender, DataGridViewCellEventArgs e)
+        {
+            if (_dragFrom == null || MouseButtons != MouseButtons.Left || e.RowIndex < 0 || e.ColumnIndex < 0)
+            {
+                return;
+            }
+            _syncing = true;
+            try
+            {
+                _grid.ClearSelection();
+                for (int r = Math.Min(_dragFrom.RowIndex, e.RowIndex); r <= Math.Max(_dragFrom.RowIndex, e.RowIndex); r++)
+                {
+                    for (int c = Math.Min(_dragFrom.ColumnIndex, e.ColumnIndex); c <= Math.Max(_dragFrom.ColumnIndex, e.ColumnIndex); c++)
+                    {
+                        _grid[c, r].Selected = true;
+                    }
+                }
+            }
+            finally
+            {
+                _syncing = false;
+            }
+            GridSelectionChanged(sender, e);
         }
 
         private void GridKeyDown(object sender, KeyEventArgs e)
