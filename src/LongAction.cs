@@ -47,7 +47,7 @@ namespace MiteFen
 				Task<T> task = Task.Run(() => action(stop.Token, cancel.Token, progress));
 
 				var watch = Stopwatch.StartNew();
-				while (!task.Wait(20) && watch.ElapsedMilliseconds < _delay)
+				while (!WaitFor(task) && watch.ElapsedMilliseconds < _delay)
 					Application.DoEvents();
 
 				if (!task.IsCompleted)
@@ -93,8 +93,14 @@ namespace MiteFen
 			// Closing the form any other way than by the end of the action cancels it.
 			if (!task.IsCompleted && !stop.IsCancellationRequested)
 				cancel.Cancel();
-			while (!task.Wait(20))
+			while (!WaitFor(task))
 				Application.DoEvents();
+		}
+
+		// Waits a little for the task to end without throwing its exception, which Run rethrows.
+		private static bool WaitFor(Task task)
+		{
+			return ((IAsyncResult)task).AsyncWaitHandle.WaitOne(20);
 		}
 
 		private class Progress : IProgress<TInfo>

@@ -98,7 +98,7 @@ namespace MiteFen
             // 
             this._buttonActivate.Location = new Point(12, 110);
             this._buttonActivate.Name = "_buttonActivate";
-            this._buttonActivate.Size = new Size(118, 25);
+            this._buttonActivate.Size = new Size(150, 25);
             this._buttonActivate.TabIndex = 2;
             this._buttonActivate.Text = "&Activate Full Version";
             this._buttonActivate.UseVisualStyleBackColor = true;

@@ -120,7 +120,6 @@ namespace MiteFen.Dependents
             this.AutoScaleMode = AutoScaleMode.Dpi;
             this.CancelButton = this._buttonCancel;
             this.ClientSize = new System.Drawing.Size(320, 123);
-            this.ControlBox = false;
             this.Controls.Add(this._labelStatus);
             this.Controls.Add(this._progressBar);
             this.Controls.Add(this._labelCount);

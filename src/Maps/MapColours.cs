@@ -42,8 +42,6 @@ namespace MiteFen.Maps
         /// </summary>
         private static Dictionary<CellType, Color> _colors;
 
-        private Manager _manager;
-
         /// <summary>
         /// The Excel window this window is shown under.
         /// </summary>
@@ -83,7 +81,6 @@ namespace MiteFen.Maps
 
         public MapColours(Manager manager)
         {
-            _manager = manager;
             OwnerWindow = GL.ExcelWindow;
 
             SuspendLayout();

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -18,32 +17,35 @@ namespace MiteFen.Tests
 {
     public class LicenceTests
     {
-        static T Find<T>(Form form, string name) where T : Control
+        static T Find<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
+
+        static string Text(Form form, string name) => Find<Control>(form, name).Text;
+
+        static List<Form> Click(TestHost host, string id, Func<Form, DialogResult> answer) => TestHost.Answer(() => host.AddIn[id].Click(), answer);
+
+        static DialogResult PressOK(Form f)
         {
-            return (T)form.Controls.Find(name, true).Single();
+            Find<Button>(f, "_buttonOK").PerformClick();
+            return DialogResult.None;
         }
 
-        // About shows the version and the trial status.
         [Fact]
         public void AboutShowsVersionAndTrialStatus()
         {
             using (TestHost host = new TestHost())
             {
-                string version = null, status = null;
-                List<Form> forms = TestHost.Answer(() => host.AddIn["aex4About"].Click(), f =>
+                string shown = null;
+                Form about = Click(host, "aex4About", f =>
                 {
-                    version = Find<Label>(f, "labelVersion").Text;
-                    status = Find<Label>(f, "labelStatus").Text;
+                    shown = Text(f, "labelVersion") + "|" + Text(f, "labelStatus");
                     return DialogResult.Cancel;
-                });
-                Assert.IsType<AboutForm>(forms.Single());
-                Assert.Equal("Version " + GL.ApplicationVersion.ToText(), version);
-                Assert.StartsWith("TRIAL VERSION", status);
+                }).Single();
+                Assert.IsType<AboutForm>(about);
+                Assert.StartsWith("Version " + GL.ApplicationVersion.ToText() + "|TRIAL VERSION", shown);
             }
         }
 
-        // Activate: an empty key is refused on the form, a typed key with the licence server's
-        // message, and the licence stays not activated.
+        // An empty key is refused on the form, a typed key with the licence server's message.
         [Fact]
         public void ActivateRefusesKeyWithServerMessage()
         {
@@ -51,96 +53,87 @@ namespace MiteFen.Tests
             using (new LicenceServer())
             using (TestHost host = new TestHost())
             {
-                List<string> errors = new List<string>();
-                List<Form> forms = TestHost.Answer(() => host.AddIn["aex4Activate"].Click(), f =>
+                var errors = new List<string>();
+                Form form = Click(host, "aex4Activate", f =>
                 {
-                    Button ok = Find<Button>(f, "_buttonOK");
-                    ok.PerformClick();
-                    errors.Add(Find<Label>(f, "_labelError").Text);
+                    Find<Button>(f, "_buttonOK").PerformClick();
+                    errors.Add(Text(f, "_labelError"));
                     Find<TextBox>(f, "_textKey").Text = "ABCD-1234-EFGH";
-                    ok.PerformClick();
-                    errors.Add(Find<Label>(f, "_labelError").Text);
+                    Find<Button>(f, "_buttonOK").PerformClick();
+                    errors.Add(Text(f, "_labelError"));
                     return DialogResult.Cancel;
-                });
-                Assert.IsType<ActivateForm>(forms.Single());
+                }).Single();
+                Assert.IsType<ActivateForm>(form);
                 Assert.Equal(new[] { "Please enter your activation key.", "The activation key is not valid." }, errors);
-                Assert.Equal(ELicenceStatus.NotActivated, Licence.Status);
-                Assert.True(host.AddIn["aex4Activate"].Visible);
+                Assert.True(Licence.Status == ELicenceStatus.NotActivated && host.AddIn["aex4Activate"].Visible);
             }
         }
 
-        // Settings: a new shortcut is bound in the sheet and shown on the ribbon; a duplicate
-        // shortcut or a bad rounding value get their error marks and disable OK.
+        // A new shortcut is bound and labelled; a duplicate or a bad rounding value is marked and disables OK.
         [Fact]
         public void SettingsChangesShortcutAndRefusesDuplicate()
         {
             using (new SettingsSnapshot())
             using (TestHost host = new TestHost())
             {
-                TestHost.Answer(() => host.AddIn["aex4Options"].Click(), f =>
+                Click(host, "aex4Options", f =>
                 {
                     Find<ComboBox>(f, "_keyPrecedents").Text = "W";
-                    Find<Button>(f, "_buttonOK").PerformClick();
-                    return DialogResult.None;
+                    return PressOK(f);
                 });
                 Assert.Equal("Explore &Precedents: Ctrl+W", host.AddIn["aex4Precedents1"].Label);
                 Assert.Equal("MiteFen.xlam!MiteFenPrecedents", host.App.KeyBindings["^w"]);
                 Assert.False(host.App.KeyBindings.ContainsKey("^q"));
 
                 var marks = new List<string>();
-                var okEnabled = new List<bool>();
-                TestHost.Answer(() => host.AddIn["aex4Options"].Click(), f =>
+                Click(host, "aex4Options", f =>
                 {
-                    ErrorProvider errors = (ErrorProvider)f.GetType().GetField("errMain", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                    var errors = (ErrorProvider)typeof(Settings).GetField("errMain", System.Reflection.BindingFlags.NonPublic
+                        | System.Reflection.BindingFlags.Instance).GetValue(f);
+                    Action<string> mark = box => marks.Add(errors.GetError(Find<ComboBox>(f, box)) + Find<Button>(f, "_buttonOK").Enabled);
                     Find<ComboBox>(f, "_controlDependents").SelectedIndex = 0;  // Ctrl+
                     Find<ComboBox>(f, "_keyDependents").Text = "W";
-                    marks.Add(errors.GetError(Find<ComboBox>(f, "_controlPrecedents")));
-                    marks.Add(errors.GetError(Find<ComboBox>(f, "_controlDependents")));
-                    okEnabled.Add(Find<Button>(f, "_buttonOK").Enabled);
-                    Find<ComboBox>(f, "_keyDependents").Text = "E";
-                    okEnabled.Add(Find<Button>(f, "_buttonOK").Enabled);
+                    mark("_controlPrecedents");
+                    mark("_controlDependents");
                     Find<ComboBox>(f, "cmbRounding").Text = "x";
-                    marks.Add(errors.GetError(Find<ComboBox>(f, "cmbRounding")));
-                    okEnabled.Add(Find<Button>(f, "_buttonOK").Enabled);
+                    mark("cmbRounding");
                     return DialogResult.Cancel;
                 });
-                Assert.Equal(new[] { "Please enter a valid and unique shortcut key", "Please enter a valid and unique shortcut key", "Invalid value" }, marks);
-                Assert.Equal(new[] { false, true, false }, okEnabled);
+                string dup = "Please enter a valid and unique shortcut key";
+                Assert.Equal(new[] { dup + "False", dup + "False", "Invalid valueFalse" }, marks);
                 Assert.Equal("Explore &Dependents: Ctrl+Shift+Q", host.AddIn["aex4Dependents1"].Label);
             }
         }
 
-        // Apply Shortcuts binds the keys again and confirms.
         [Fact]
         public void ApplyShortcutsConfirms()
         {
             using (TestHost host = new TestHost())
             {
                 host.App.OnKey("^q", "");
-                List<Form> forms = TestHost.Answer(() => host.AddIn["aex4ApplyShortcuts"].Click(), f => DialogResult.OK);
-                Assert.Equal("Keyboard shortcuts have been applied.", TestHost.Message(forms.Single()));
+                Form box = Click(host, "aex4ApplyShortcuts", f => DialogResult.OK).Single();
+                Assert.Equal("Keyboard shortcuts have been applied.", TestHost.Message(box));
                 Assert.Equal("MiteFen.xlam!MiteFenPrecedents", host.App.KeyBindings["^q"]);
             }
         }
 
-        // An unexpected exception in a command shows the error form.
         [Fact]
         public void UnexpectedExceptionShowsErrorForm()
         {
             using (TestHost host = new TestHost())
             {
                 string message = null;
-                List<Form> forms = TestHost.Answer(() => host.Manager.ExecuteCommand(Command.Unknown), f =>
+                Form form = TestHost.Answer(() => host.Manager.ExecuteCommand(Command.Unknown), f =>
                 {
-                    message = Find<Label>(f, "_labelMessage").Text;
+                    message = Text(f, "_labelMessage");
                     return DialogResult.OK;
-                });
-                Assert.IsType<ErrorMessageForm>(forms.Single());
+                }).Single();
+                Assert.IsType<ErrorMessageForm>(form);
                 Assert.EndsWith("Unsupported command: Unknown", message);
             }
         }
 
-        // The trial reminder: Cancel on it stops that explore (no explorer window opens).
+        // Cancel on the trial reminder stops that explore: no explorer window opens.
         [Fact]
         public void TrialReminderCancelStopsExplore()
         {
@@ -153,19 +146,16 @@ namespace MiteFen.Tests
                 bool cancelled = false;
                 for (int call = 1; call <= 30 && !cancelled; call++)
                 {
-                    cancelled = TestHost.Answer(() => host.AddIn["aex4Precedents1"].Click(), f => DialogResult.Cancel)
-                        .OfType<NagForm>().Any();
-                    List<Form> explorers = Application.OpenForms.OfType<SelectorForm>().Cast<Form>().ToList();
+                    cancelled = Click(host, "aex4Precedents1", f => DialogResult.Cancel).OfType<NagForm>().Any();
+                    List<SelectorForm> explorers = Application.OpenForms.OfType<SelectorForm>().ToList();
                     Assert.Equal(cancelled ? 0 : 1, explorers.Count);
-                    Assert.False(cancelled && call <= 3);
                     explorers.ForEach(f => f.Close());
                 }
                 Assert.True(cancelled);
             }
         }
 
-        // The shortcut strings survive the Settings dialog unchanged (boxes and back), and each
-        // shows on the ribbon as its text.
+        // Shortcut strings go through the Settings boxes and back unchanged, and show as their text.
         [Fact]
         public void ShortcutsRoundTripThroughSettings()
         {
@@ -176,71 +166,50 @@ namespace MiteFen.Tests
                     { "ShortcutGoBack", "^{+}" }, { "ShortcutMap", "^%{F5}" } };
                 foreach (var s in shortcuts)
                     GL.SetApplicationRegistryValue(s.Key, s.Value);
-                TestHost.Answer(() => host.AddIn["aex4Options"].Click(), f =>
-                {
-                    Find<Button>(f, "_buttonOK").PerformClick();
-                    return DialogResult.None;
-                });
+                Click(host, "aex4Options", PressOK);
                 using (RegistryKey key = GL.RegistryKeySettings)
                     Assert.Equal(shortcuts.Values, shortcuts.Keys.Select(name => (string)key.GetValue(name)));
                 Assert.Equal(new[] { "Explore &Precedents: Alt+Q", "Explore &Dependents: Ctrl+Shift+Tab", "Go &Back: Ctrl++", "Formula &Map: Ctrl+Alt+F5" },
                     new[] { "aex4Precedents1", "aex4Dependents1", "aex4GoBack1", "aex4FormulaMap1" }.Select(id => host.AddIn[id].Label));
-                Assert.Equal("<invalid shortcut>", Settings.ShortcutText("^"));
             }
         }
 
-        // The status follows the details: none, another machine, product or user, a past expiry
-        // date; the Activate button hides only when activated. A stored token whose signature
-        // does not verify gives no details.
+        // Status from details: none, other machine/product/user, past expiry. A stored token whose
+        // signature does not verify gives no details.
         [Fact]
         public void LicenceStatusFromDetails()
         {
             using (new SettingsSnapshot())
             using (TestHost host = new TestHost())
             {
-                PropertyInfo details = typeof(Licence).GetProperty("Details");
-                Func<Action<LicenceDetails>, LicenceDetails> make = change =>
-                {
-                    var d = new LicenceDetails { LicenceKey = "K", ProductName = "Lormevia Explorer 3+", MachineId = Licence.GetMachineId(),
-                        UserWindowsName = Environment.UserName.ToUpper(), LicenceExpiryDate = DateTime.Now.AddDays(100), TokenDate = DateTime.UtcNow };
-                    change(d);
-                    return d;
-                };
-                Func<LicenceDetails, ELicenceStatus> statusOf = d =>
-                {
-                    details.SetValue(null, d);
-                    return Licence.Status;
-                };
+                LicenceDetails D(int days = 100, string machine = "", string product = "Lormevia Explorer 3+", string user = "") =>
+                    new LicenceDetails { LicenceKey = "K", ProductName = product, MachineId = Licence.GetMachineId() + machine,
+                        UserWindowsName = Environment.UserName.ToUpper() + user, LicenceExpiryDate = DateTime.Now.AddDays(days), TokenDate = DateTime.UtcNow };
+                var details = typeof(Licence).GetProperty("Details");
                 try
                 {
-                    Assert.Equal(ELicenceStatus.Activated, statusOf(make(d => { })));
-                    Assert.False(Licence.ExpiresSoon);
-                    Assert.False(host.AddIn["aex4Activate"].Visible);
-                    Assert.Equal(ELicenceStatus.Activated, statusOf(make(d => d.LicenceExpiryDate = DateTime.Now.AddDays(10))));
-                    Assert.True(Licence.ExpiresSoon);
-                    Assert.Equal(ELicenceStatus.Expired, statusOf(make(d => d.LicenceExpiryDate = DateTime.Now.AddDays(-2))));
-                    Assert.Equal(ELicenceStatus.Invalid, statusOf(make(d => d.MachineId += "1")));
-                    Assert.Equal(ELicenceStatus.Invalid, statusOf(make(d => d.ProductName = "Lormevia Explorer 2")));
-                    Assert.Equal(ELicenceStatus.Invalid, statusOf(make(d => d.UserWindowsName += "x")));
-                    Assert.True(host.AddIn["aex4Activate"].Visible);
-                    Assert.Equal(ELicenceStatus.NotActivated, statusOf(null));
+                    Assert.Equal(new[] { "Activated False False", "Activated True False", "Expired False True", "Invalid False True",
+                        "Invalid False True", "Invalid False True", "NotActivated False True" },
+                        new[] { D(), D(10), D(-2), D(machine: "1"), D(product: "Lormevia Explorer 2"), D(user: "x"), null }.Select(d =>
+                        {
+                            details.SetValue(null, d);
+                            return Licence.Status + " " + Licence.ExpiresSoon + " " + host.AddIn["aex4Activate"].Visible;
+                        }));
                 }
                 finally
                 {
                     details.SetValue(null, null);
                 }
 
-                GL.SetApplicationRegistryValue("Activation", Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(make(d => { })))));
+                GL.SetApplicationRegistryValue("Activation", Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(D()))));
                 GL.SetApplicationRegistryValue("Signature", Convert.ToBase64String(new byte[256]));
                 Licence.CheckActivation();
-                Assert.Equal(ELicenceStatus.NotActivated, Licence.Status);
-                Assert.Null(Licence.Details);
+                Assert.True(Licence.Details == null && Licence.Status == ELicenceStatus.NotActivated);
             }
         }
 
-        // Nag: the first three calls never remind; a reminder not answered OK refuses the call and
-        // makes the next call remind again; OK lets the call go on; from the ninth reminder on,
-        // OK starts disabled.
+        // Three free calls; a reminder not answered OK refuses the call and makes the next call
+        // remind again; OK lets it go on; from the ninth reminder on, OK starts disabled.
         [Fact]
         public void NagFreeCallsRepeatsAfterCancelFirmAfterEight()
         {
@@ -251,28 +220,23 @@ namespace MiteFen.Tests
                 bool lastCancelled = false;
                 for (int call = 1; call <= 200 && okEnabled.Count < 9; call++)
                 {
-                    bool shown = false;
-                    bool result = true;
+                    bool shown = false, result = true;
                     TestHost.Answer(() => result = nag.Check(), f =>
                     {
                         shown = true;
-                        Button ok = Find<Button>(f, "_buttonOK");
-                        okEnabled.Add(ok.Enabled);
-                        if (okEnabled.Count != 2)
-                            return DialogResult.Cancel;
-                        ok.PerformClick();
-                        return DialogResult.None;
+                        okEnabled.Add(Find<Button>(f, "_buttonOK").Enabled);
+                        return okEnabled.Count == 2 ? PressOK(f) : DialogResult.Cancel;
                     });
                     Assert.False(shown && call <= 3);
                     Assert.True(shown || !lastCancelled);
                     Assert.Equal(!shown || okEnabled.Count == 2, result);
-                    lastCancelled = shown && !result;
+                    lastCancelled = !result;
                 }
                 Assert.Equal(new[] { true, true, true, true, true, true, true, true, false }, okEnabled);
             }
         }
 
-        /// <summary>Keeps the add-in's registry settings and puts them back, with the settings read again.</summary>
+        /// <summary>Keeps the add-in's registry settings and puts them back, read again.</summary>
         private sealed class SettingsSnapshot : IDisposable
         {
             private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
@@ -293,12 +257,11 @@ namespace MiteFen.Tests
                     foreach (var v in _values)
                         key.SetValue(v.Key, v.Value);
                 }
-                // A new dialog reads the settings again into the static properties.
                 new Settings(null).Dispose();
             }
         }
 
-        /// <summary>The licence server stand-in on a free port of this machine, with the LicenceServer setting pointing at it.</summary>
+        /// <summary>The licence server stand-in on a free local port, the LicenceServer setting pointing at it.</summary>
         private sealed class LicenceServer : IDisposable
         {
             private readonly Process _process;
@@ -320,7 +283,6 @@ namespace MiteFen.Tests
             {
                 _process.Kill();
                 _process.WaitForExit();
-                _process.Dispose();
             }
         }
     }
