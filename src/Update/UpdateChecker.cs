@@ -62,7 +62,6 @@ namespace MiteFen.Update
         /// </summary>
         public static async Task BackgroundCheck()
         {
-            if (GL.AlreadyUpdated) return;
             try
             {
                 LatestVersion latest = await GetLatest();
