@@ -7,6 +7,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using ClosedXML.Excel;
@@ -331,8 +333,26 @@ namespace ExcelWindow
 
         // The grid of Mono selects no block by dragging: the block from the cell pressed to the
         // cell under the mouse is selected here.
+        [DllImport("libX11.so.6")]
+        private static extern int XSetInputFocus(IntPtr display, IntPtr window, int revertTo, IntPtr time);
+
+        // On a bare X server no window manager gives the keyboard back to this window when a
+        // dialog closes, so a click in the grid takes it (without raising the window over the
+        // add-in's windows), and the OnKey keys reach the grid again.
+        private void TakeKeyboardFocus()
+        {
+            FieldInfo field = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11")?
+                .GetField("DisplayHandle", BindingFlags.NonPublic | BindingFlags.Static);
+            IntPtr display = field == null ? IntPtr.Zero : (IntPtr)field.GetValue(null);
+            if (display != IntPtr.Zero)
+            {
+                XSetInputFocus(display, Handle, 2, IntPtr.Zero);
+            }
+        }
+
         private void GridCellMouseDown(object sender, DataGridViewCellMouseEventArgs e)
         {
+            TakeKeyboardFocus();
             bool plain = e.Button == MouseButtons.Left && (ModifierKeys & (Keys.Shift | Keys.Control)) == 0;
             _dragFrom = plain && e.RowIndex >= 0 && e.ColumnIndex >= 0 ? _grid[e.ColumnIndex, e.RowIndex] : null;
         }
