@@ -318,9 +318,10 @@ namespace Microsoft.Office.Interop.Excel
 			}
 		}
 
-		/// <summary>Writes an array into the first area, or one value into every cell.</summary>
-		void Write(object value, Action<IXLCell, object> write)
+		/// <summary>Writes an array into the first area, or one value into every cell (a formula prepared for ClosedXML).</summary>
+		void Write(object value, Action<IXLCell, object> writeCell)
 		{
+			Action<IXLCell, object> write = (cell, v) => { writeCell(cell, v); Evaluator.Prepare(_ws, cell); };
 			Change(() =>
 			{
 				CheckArrays(_areas);

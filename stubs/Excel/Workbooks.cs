@@ -106,6 +106,10 @@ namespace Microsoft.Office.Interop.Excel
 				if (book.Worksheets.Count == 0)
 					book.Worksheets.Add("Sheet1");
 				wb = new Workbook(_app, book, name, path);
+				// Formulas read from the file get the same calculable form as formulas written later.
+				foreach (var sheet in book.Worksheets)
+					foreach (var cell in sheet.CellsUsed(c => c.HasFormula))
+						Evaluator.Prepare(wb.Wrap(sheet), cell);
 				_books.Add(wb);
 				_app._activeWorkbook = wb;
 			}

@@ -212,7 +212,7 @@ namespace Microsoft.Office.Interop.Excel
 		{
 			if (cell.HasFormula)
 			{
-				string f = r1c1 ? cell.FormulaR1C1 : cell.FormulaA1;
+				string f = Evaluator.WrittenFormula(cell, r1c1) ?? (r1c1 ? cell.FormulaR1C1 : cell.FormulaA1);
 				if (f.StartsWith("{") && f.EndsWith("}"))
 					f = f.Substring(1, f.Length - 2);
 				return f.StartsWith("=") ? f : "=" + f;
