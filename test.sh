@@ -7,6 +7,9 @@ export MONO_IOMAP=all
 dotnet build MiteFen.sln -nologo -v q || exit 1
 runner=$(ls "$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 rm -f bin/TestResults.xml
+# The licence and update servers are looked for on this machine (tests that need them start the
+# stand-in on a port of their own).
+csharp -e 'foreach (var name in new[] { "LicenceServer", "UpdateServer" }) Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\Lormevia\Explorer", name, "http://127.0.0.1:9/api/");'
 timeout 1800 xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" bin/MiteFen.Tests.dll -noshadow -parallel none -xml bin/TestResults.xml
 status=$?
 if [ -f bin/TestResults.xml ]; then
