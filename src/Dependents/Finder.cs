@@ -214,7 +214,7 @@ namespace MiteFen.Dependents
         void Report()
         {
             _sinceReport.Restart();
-            _progress?.Report((FinderProgressInfo)_info.Copy());
+            _progress?.Report(_info);
         }
 
         /// <summary>

@@ -436,12 +436,12 @@ namespace MiteFen.Explorer
 		{
 			// Regex.Escape turns * into \* and ? into \?, but it leaves ~ alone. So "~*" becomes
 			// "~.*" after the first replace and is then turned back into a literal \*. For
-			// example, "a~*b?" becomes "^a\*b.", so the order of these replaces matters.
+			// example, "a~*b?" becomes "^a\*b.$", so the order of these replaces matters.
 			return "^" + Regex.Escape( pattern ).
 				Replace( "\\*", ".*" )
 				.Replace( "~.*", "\\*" )
 				.Replace( "\\?", "." )
-				.Replace( "~.", "\\?" );
+				.Replace( "~.", "\\?" ) + "$";
 		}
 
 	}

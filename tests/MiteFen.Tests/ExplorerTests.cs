@@ -118,6 +118,8 @@ namespace MiteFen.Tests
 
                 Element counted = Find(Explore(host, "E3", "=COUNTIFS(A1:A3,\">15\",B1:B3,\"t3\")").RootElement, "matched cell");
                 Assert.Equal("A3", counted.DisplayLocation);
+                // A wildcard matches the whole text: no one-character text in B1:B3
+                Assert.Null(Find(Explore(host, "E5", "=COUNTIF(B1:B3,\"?\")").RootElement, "matched cell"));
 
                 // No matched cell for a lookup that fails
                 Element failed = Explore(host, "E4", "=VLOOKUP(99,A1:C3,2,FALSE)").RootElement;
