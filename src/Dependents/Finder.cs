@@ -56,7 +56,7 @@ namespace MiteFen.Dependents
         /// A reference written in a formula: an optional book and sheet (or first and last sheet of
         /// a 3D reference), then either a rectangle of cells or a defined name.
         /// </summary>
-        internal class Reference
+        private class Reference
         {
             public string Book;
             public string Sheet;
@@ -354,7 +354,7 @@ namespace MiteFen.Dependents
         /// rows, defined names, each with its book and sheet when written. Strings, array constants,
         /// error values, function names and table references are skipped.
         /// </summary>
-        internal static List<Reference> ParseReferences(string formula)
+        private static List<Reference> ParseReferences(string formula)
         {
             List<Reference> references = new List<Reference>();
             int i = formula.StartsWith("=") ? 1 : 0;
