@@ -44,7 +44,7 @@ namespace MiteFen {
           // Continue from the cursor only while the selection still matches the range last jumped
           // to; otherwise start again from the newest entry.
           if (selection != null && selection.Address[Type.Missing, Type.Missing, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, true, Type.Missing] == _ranges[_lastIndex].Address[Type.Missing, Type.Missing, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, true, Type.Missing]) {
-            i = _lastIndex - 1;
+            i = _lastIndex;
           }
         } catch {
         }

@@ -21,8 +21,9 @@ namespace MiteFen
 	/// <summary>
 	/// Runs an action on a worker thread. The progress form is shown only when the action lasts
 	/// longer than the delay; until then the UI keeps processing its messages. Stop ends the action
-	/// early keeping what it found; Cancel ends it with no result (Run returns null). An exception
-	/// of the action reaches the caller.
+	/// early keeping what it found; Cancel requests stop as well, so an action that watches only the
+	/// stop token ends too, and gives no result (Run returns null). An exception of the action
+	/// reaches the caller.
 	/// </summary>
 	internal class LongAction<TForm, TInfo>
 		where TForm : Form, ILongActionForm<TInfo>
@@ -71,10 +72,11 @@ namespace MiteFen
 
 		private void ShowForm(Task task, CancellationTokenSource stop, CancellationTokenSource cancel)
 		{
+			Action cancelAll = () => { cancel.Cancel(); stop.Cancel(); };
 			using (TForm form = _formFactory())
 			using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
 			{
-				form.Attach(stop.Cancel, cancel.Cancel);
+				form.Attach(stop.Cancel, cancelAll);
 				timer.Tick += (sender, e) =>
 				{
 					TInfo info = _latest;
@@ -92,7 +94,7 @@ namespace MiteFen
 			}
 			// Closing the form any other way than by the end of the action cancels it.
 			if (!task.IsCompleted && !stop.IsCancellationRequested)
-				cancel.Cancel();
+				cancelAll();
 			while (!WaitFor(task))
 				Application.DoEvents();
 		}

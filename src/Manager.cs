@@ -523,6 +523,12 @@ namespace MiteFen
                         }
                         else if (LicenceOrNag())
                         {
+                            // Set precise evaluation to default for a new top-level launch from the selection
+                            if ((parentWindow == null) && (launchParams as SelectionLaunch != null))
+                            {
+                                Settings.PreciseEvaluation = Settings.DefaultPreciseEvaluation;
+                            }
+
                             if (launchParams.SingleCellPrecendents)
                             {
                                 // The number passed in is handed to LongAction next to the
@@ -573,13 +579,11 @@ namespace MiteFen
                                 form.Show(GL.ExcelWindow);
                             }
 
-                            // Only top-level launches from the selection reset precise evaluation
-                            // and are recorded in history. Launches from a parent window and
-                            // multi-launches do not, so Go Back returns to cells the user picked.
+                            // Only top-level launches from the selection are recorded in history.
+                            // Launches from a parent window and multi-launches are not, so Go Back
+                            // returns to cells the user picked.
                             if ((parentWindow == null) && (launchParams as SelectionLaunch != null))
                             {
-                                // Set precise evaluation to default for new layer
-                                Settings.PreciseEvaluation = Settings.DefaultPreciseEvaluation;
                                 // Add the selection to history
                                 History.AddRange((launchParams as SelectionLaunch).Selection);
                             }

@@ -620,6 +620,7 @@ namespace MiteFen
             this._keyPrecedents.Name = "_keyPrecedents";
             this._keyPrecedents.Size = new Size(94, 21);
             this._keyPrecedents.TabIndex = 1;
+            this._keyPrecedents.SelectedIndexChanged += new EventHandler(this.CheckShortcuts);
             this._keyPrecedents.TextChanged += new EventHandler(this.KeyTextChanged);
             // 
             // _controlMap

@@ -58,9 +58,13 @@ namespace MiteFen.Tests
             {
                 host.Workbook.Worksheets["Sheet1"].Range["B5"].Formula = "=SUM(A1:A3)*2";
                 host.Workbook.Worksheets["Sheet1"].Range["B5"].Select();
+                // A new explore from the sheet starts with the default precise evaluation, whatever
+                // an earlier window left.
+                Settings.PreciseEvaluation = !Settings.DefaultPreciseEvaluation;
                 host.Manager.ExecuteCommand(Command.ExplorePrecedents);
 
                 ExplorerForm form = Application.OpenForms.OfType<ExplorerForm>().Single();
+                Assert.Equal(Settings.DefaultPreciseEvaluation, ((CheckBox)form.Controls.Find("_preciseBox", true).Single()).Checked);
                 SplitContainer split = form.Controls.OfType<SplitContainer>().Single();
                 Parser parser = (Parser)split.Panel1.Controls.OfType<TreeViewAdv>().Single().Model;
                 Assert.Equal("=SUM(A1:A3)*2", split.Panel2.Controls.OfType<RichTextBox>().Single().Text);
@@ -69,6 +73,29 @@ namespace MiteFen.Tests
                         .Select(e => string.Join("|", e.DisplayElement, e.DisplayInfo, e.DisplayValue, e.DisplayLocation)));
                 form.Close();
                 Assert.Empty(Application.OpenForms.OfType<ExplorerForm>());
+            }
+        }
+
+        // Go Back walks the explored cells newest first, one entry further back per press while
+        // the selection is still the one Go Back made.
+        [Fact]
+        public void GoBackWalksBackThroughExploredCells()
+        {
+            using (TestHost host = Book())
+            {
+                Excel.Worksheet sheet = host.Workbook.Worksheets["Sheet1"];
+                foreach (string address in new[] { "B5", "B6", "B7", "B8" })
+                {
+                    sheet.Range[address].Formula = "=A1+1";
+                    sheet.Range[address].Select();
+                    host.Manager.ExecuteCommand(Command.ExplorePrecedents);
+                    Application.OpenForms.OfType<ExplorerForm>().Single().Close();
+                }
+                Assert.Equal(new[] { "B7", "B6", "B5" }, new[] { 1, 2, 3 }.Select(press =>
+                {
+                    host.Manager.ExecuteCommand(Command.GoBack);
+                    return ((Excel.Range)host.App.Selection).Address[false, false];
+                }).ToArray());
             }
         }
 

@@ -86,21 +86,31 @@ namespace MiteFen.Tests
                 Assert.False(host.App.KeyBindings.ContainsKey("^q"));
 
                 var marks = new List<string>();
-                Click(host, "aex4Options", f =>
+                void Mark(Form f, string box)
                 {
                     var errors = (ErrorProvider)typeof(Settings).GetField("errMain", System.Reflection.BindingFlags.NonPublic
                         | System.Reflection.BindingFlags.Instance).GetValue(f);
-                    Action<string> mark = box => marks.Add(errors.GetError(Find<ComboBox>(f, box)) + Find<Button>(f, "_buttonOK").Enabled);
+                    marks.Add(errors.GetError(Find<ComboBox>(f, box)) + Find<Button>(f, "_buttonOK").Enabled);
+                }
+                Click(host, "aex4Options", f =>
+                {
                     Find<ComboBox>(f, "_controlDependents").SelectedIndex = 0;  // Ctrl+
                     Find<ComboBox>(f, "_keyDependents").Text = "W";
-                    mark("_controlPrecedents");
-                    mark("_controlDependents");
+                    Mark(f, "_controlPrecedents");
+                    Mark(f, "_controlDependents");
                     Find<ComboBox>(f, "cmbRounding").Text = "x";
-                    mark("cmbRounding");
+                    Mark(f, "cmbRounding");
+                    return DialogResult.Cancel;
+                });
+                // A key chosen from the Precedents list that Go Back uses (Ctrl+BACKSPACE)
+                Click(host, "aex4Options", f =>
+                {
+                    Find<ComboBox>(f, "_keyPrecedents").SelectedIndex = Find<ComboBox>(f, "_keyGoBack").SelectedIndex;
+                    Mark(f, "_controlGoBack");
                     return DialogResult.Cancel;
                 });
                 string dup = "Please enter a valid and unique shortcut key";
-                Assert.Equal(new[] { dup + "False", dup + "False", "Invalid valueFalse" }, marks);
+                Assert.Equal(new[] { dup + "False", dup + "False", "Invalid valueFalse", dup + "False" }, marks);
                 Assert.Equal("Explore &Dependents: Ctrl+Shift+Q", host.AddIn["aex4Dependents1"].Label);
             }
         }

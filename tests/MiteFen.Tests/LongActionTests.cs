@@ -7,24 +7,29 @@ namespace MiteFen.Tests
 {
     public class LongActionTests
     {
-        // The rules every long job rests on: closing the progress form with Cancel ends the action
-        // with no result, and an exception of the action reaches the caller as itself.
+        // The rules every long job rests on: Cancel on the progress form ends even an action that
+        // watches only the stop token (as the map's do) with no result, and an exception of the
+        // action reaches the caller as itself.
         [Fact]
-        public void CancelGivesNoResultAndAnErrorReachesTheCaller()
+        public void CancelStopsTheActionWithNoResultAndAnErrorReachesTheCaller()
         {
             using (new TestHost())
             {
                 var action = new LongAction<LongActionForm, ILongActionInfo>(() => new LongActionForm("Working..."), 0);
                 object result = "unset";
+                bool stopped = false;
                 var answered = TestHost.Answer(() => result = action.Run<object>((stop, cancel, progress) =>
                 {
-                    while (true)
-                    {
-                        cancel.ThrowIfCancellationRequested();
-                        Thread.Sleep(10);
-                    }
-                }), form => DialogResult.Cancel);
+                    stopped = stop.WaitHandle.WaitOne(10000);
+                    stop.ThrowIfCancellationRequested();
+                    return "finished";
+                }), form =>
+                {
+                    ((Button)form.CancelButton).PerformClick();
+                    return DialogResult.Cancel;
+                });
                 Assert.IsType<LongActionForm>(Assert.Single(answered));
+                Assert.True(stopped);
                 Assert.Null(result);
 
                 var error = Assert.Throws<InvalidOperationException>(() =>
