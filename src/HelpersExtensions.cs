@@ -20,7 +20,8 @@ namespace MiteFen
 		public static Color GetColor(this RegistryKey key, string name, Color defaultColor)
 		{
 			object value = key.GetValue(name);
-			return value is int ? Color.FromArgb((int)value) : defaultColor;
+			// SetColor stores Color.Empty as 0, its ToArgb, which no picked colour gives.
+			return value is int ? ((int)value == 0 ? Color.Empty : Color.FromArgb((int)value)) : defaultColor;
 		}
 
 		public static void SetColor(this RegistryKey key, string name, Color color)

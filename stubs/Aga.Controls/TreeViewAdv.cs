@@ -631,12 +631,14 @@ namespace Aga.Controls.Tree
 			}
 			bool inHeader = InHeader(e.Location);
 			Cursor = inHeader && EdgeAt(e.X) != null ? Cursors.VSplit : Cursors.Default;
-			string tip = inHeader ? ColumnAt(e.X, out _)?.TooltipText : null;
+			// A node's tip is its Tag's ToolTip property, read by name as the texts are.
+			TreeNodeAdv node = inHeader || !ShowNodeToolTips ? null : NodeAt(e.Location);
+			string tip = inHeader ? ColumnAt(e.X, out _)?.TooltipText : node?.Tag.GetType().GetProperty("ToolTip")?.GetValue(node.Tag, null) as string;
 			if (tip != _shownTip)
 			{
 				_shownTip = tip;
 				if (tip == null) _toolTip.Hide(this);
-				else _toolTip.Show(tip, this, e.X, View.Top + HeaderHeight + 2, 5000);
+				else _toolTip.Show(tip, this, e.X, inHeader ? View.Top + HeaderHeight + 2 : e.Y + 20, 5000);
 			}
 		}
 

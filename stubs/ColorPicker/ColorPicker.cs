@@ -1,6 +1,7 @@
 // Stand-in for the Lormevia.Controls.ColorPicker library (the maker's own colour split button),
 // with the members MiteFen's Settings and MapColours windows use. The button shows its colour as
-// an image; its drop-down offers a palette and "More colours..." (a ColorDialog, Window).
+// an image; its drop-down offers a palette, "No colour" (Color.Empty) and "More colours..." (a
+// ColorDialog, Window).
 using System;
 using System.Drawing;
 using System.Windows.Forms;
@@ -55,6 +56,7 @@ namespace Lormevia.Controls.ColorPicker
             palette.Picked += (s, c) => { DropDown.Close(); Select(c); };
             DropDownItems.Add(new ToolStripControlHost(palette) { AutoSize = false, Size = palette.Size, Margin = Padding.Empty });
             DropDownItems.Add(new ToolStripSeparator());
+            DropDownItems.Add("No colour", null, (s, e) => Select(Color.Empty));
             DropDownItems.Add("More colours...", null, (s, e) => ShowWindow());
             UpdateImage();
         }

@@ -83,6 +83,8 @@ namespace ExcelWindow
             _grid.CellMouseEnter += GridCellMouseEnter;
             _grid.MouseUp += (s, e) => _dragFrom = null;
             _grid.KeyDown += GridKeyDown;
+            // The grid selects all its cells on Ctrl+A without raising SelectionChanged.
+            _grid.KeyDown += (s, e) => { if (e.Control && e.KeyCode == Keys.A) BeginInvoke((Action)(() => GridSelectionChanged(s, e))); };
 
             Panel formulaBar = new Panel { Dock = DockStyle.Top, Height = _formulaBox.PreferredHeight };
             formulaBar.Controls.Add(_formulaBox);
@@ -348,6 +350,7 @@ namespace ExcelWindow
             {
                 XSetInputFocus(display, Handle, 2, IntPtr.Zero);
             }
+            _grid.Focus();
         }
 
         private void GridCellMouseDown(object sender, DataGridViewCellMouseEventArgs e)

@@ -91,16 +91,24 @@ namespace MiteFen.Tests
                 // The first two swatches of the picker's palette, clicked as the user would: they
                 // differ, so at least one click changes the colour.
                 Control palette = ((ToolStripControlHost)picker.DropDownItems[0]).Control;
+                Action<int> click = x => typeof(Control).GetMethod("OnMouseClick", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(palette, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, 10, 0) });
                 foreach (int x in new[] { 10, 28 })
                 {
-                    typeof(Control).GetMethod("OnMouseClick", BindingFlags.Instance | BindingFlags.NonPublic)
-                        .Invoke(palette, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, 10, 0) });
+                    click(x);
                     Color picked = picker.Color;
                     Assert.Equal(picked.ToBgr(), (int)sheet.Range["A1:A2"].Interior.Color);
                     Assert.Equal(picked.ToArgb(), MapColours.GetColor(CellType.Number).ToArgb());
                     using (RegistryKey key = GL.RegistryKeySettings)
                         Assert.Equal(picked.ToArgb(), key.GetColor("MapColorNumber", Color.Empty).ToArgb());
                 }
+
+                // "No colour" leaves the blocks uncoloured, and is kept as no colour.
+                picker.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == "No colour").PerformClick();
+                Assert.Equal((int)Excel.XlColorIndex.xlColorIndexNone, (int)sheet.Range["A1:A2"].Interior.ColorIndex);
+                using (RegistryKey key = GL.RegistryKeySettings)
+                    Assert.True(key.GetColor("MapColorNumber", Color.Red).IsEmpty);
+                click(10);
 
                 Run(host, Command.MapColors);
                 Assert.True(window.IsDisposed);
