@@ -83,8 +83,6 @@ namespace ExcelWindow
             _grid.CellMouseEnter += GridCellMouseEnter;
             _grid.MouseUp += (s, e) => _dragFrom = null;
             _grid.KeyDown += GridKeyDown;
-            // The grid selects all its cells on Ctrl+A without raising SelectionChanged.
-            _grid.KeyDown += (s, e) => { if (e.Control && e.KeyCode == Keys.A) BeginInvoke((Action)(() => GridSelectionChanged(s, e))); };
 
             Panel formulaBar = new Panel { Dock = DockStyle.Top, Height = _formulaBox.PreferredHeight };
             formulaBar.Controls.Add(_formulaBox);
@@ -387,6 +385,11 @@ namespace ExcelWindow
 
         private void GridKeyDown(object sender, KeyEventArgs e)
         {
+            // The grid selects all its cells on Ctrl+A without raising SelectionChanged.
+            if (e.Control && e.KeyCode == Keys.A)
+            {
+                BeginInvoke((Action)(() => GridSelectionChanged(sender, e)));
+            }
             string macro;
             lock (_app.SyncRoot)
             {
