@@ -88,7 +88,8 @@ namespace MiteFen.Tests
                 {
                     sheet.Range[address].Formula = "=A1+1";
                     sheet.Range[address].Select();
-                    host.Manager.ExecuteCommand(Command.ExplorePrecedents);
+                    // From the fourth explore on, the trial reminder may come first: OK goes on.
+                    TestHost.Answer(() => host.Manager.ExecuteCommand(Command.ExplorePrecedents), f => DialogResult.OK);
                     Application.OpenForms.OfType<ExplorerForm>().Single().Close();
                 }
                 Assert.Equal(new[] { "B7", "B6", "B5" }, new[] { 1, 2, 3 }.Select(press =>
