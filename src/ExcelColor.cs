@@ -61,7 +61,7 @@ namespace MiteFen {
 			if (o == null || IsValid != o.IsValid) {
 				return false;
 			}
-			if (_useIndex) {
+			if (_useIndex || o._useIndex) {
 				return _colorIndex == o._colorIndex;
 			}
 			return _color == o._color;

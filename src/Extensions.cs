@@ -233,6 +233,8 @@ namespace MiteFen
 				return ((DateTime)value).ToOADate().ToString(CultureInfo.InvariantCulture);
 			if(value is int && CVError(value) != CVErr.None)
 				return CVErrorToString(CVError(value));
+			if(value is int)
+				return ((int)value).ToString(CultureInfo.InvariantCulture);
 			// Text becomes a formula string literal with embedded quotes doubled. For example, a"b
 			// becomes "a""b".
 			return "\"" + (value.ToString()).Replace("\"", "\"\"") + "\"";

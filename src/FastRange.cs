@@ -241,9 +241,9 @@ namespace MiteFen
 			Rectangle wholeSheet = new Rectangle(1, 1, entireSheetRange.Column + entireSheetRange.Columns.Count - 1, entireSheetRange.Row + entireSheetRange.Rows.Count - 1);
 			Rectangle rect = Rectangle.Intersect(wholeSheet, Rectangle);
 
-			for (int i = 0; i <= (rect.Height - 1) / 1000; i++)
+			for (int i = 0; i * 1000 < rect.Height; i++)
 			{
-				for (int j = 0; j <= (rect.Width - 1) / 1000; j++)
+				for (int j = 0; j * 1000 < rect.Width; j++)
 				{
 					// Block sizes are 1000 except the last in each direction. For a width of 2500,
 					// j runs 0 to 2 with widths 1000, 1000 and 500, since the last gives 1000 -

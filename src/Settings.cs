@@ -191,7 +191,7 @@ namespace MiteFen
 
             // don't trigger this if shift/ctrl/alt are the only keys
             if (e.KeyCode == Keys.ShiftKey || e.KeyCode == Keys.ControlKey
-                || e.KeyCode == Keys.Alt || (!e.Shift && !e.Control && !e.Alt)) return false;
+                || e.KeyCode == Keys.Menu || (!e.Shift && !e.Control && !e.Alt)) return false;
 
             ShortcutToCtrlAndKey(shortcut, out ctrl, out key);
 

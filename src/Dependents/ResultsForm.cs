@@ -224,7 +224,7 @@ namespace MiteFen.Dependents
 				for (int i = 0; i < _columns.Count; i++)
 				{
 					key.SetValue("ResultsColumn" + i, _columns[i].Width);
-					order[i] = _treeView.Columns.IndexOf(_columns[i]).ToString();
+					order[_treeView.Columns.IndexOf(_columns[i])] = i.ToString();
 					if (i > 0)
 					{
 						alignment |= (_columns[i].TextAlign == HorizontalAlignment.Left ? 0 : 1) << (i - 1);

@@ -18,6 +18,11 @@ namespace MiteFen.Dependents {
 
 		public UnhideSheets(CancellationToken ct) {
 			foreach (Worksheet ws in GL.ExcelApp.ActiveWorkbook.Worksheets) {
+				// A cancel partway leaves no object to dispose, so the sheets unhidden so far are
+				// hidden again before the throw.
+				if (ct.IsCancellationRequested) {
+					Dispose();
+				}
 				ct.ThrowIfCancellationRequested();
 				var original = ws.Visible;
 				if (original != XlSheetVisibility.xlSheetVisible) {
@@ -35,12 +40,12 @@ namespace MiteFen.Dependents {
 		}
 
 		public void Dispose() {
-			try {
-				foreach (var i in _unhidden) {
+			foreach (var i in _unhidden) {
+				try {
 					i.Item2.Visible = i.Item1;
+				} catch (Exception ex) {
+					log.Error("Exception while rehiding sheets", ex);
 				}
-			} catch (Exception ex) {
-				log.Error("Exception while rehiding sheets", ex);
 			}
 		}
 	}

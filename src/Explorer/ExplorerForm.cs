@@ -311,7 +311,7 @@ namespace MiteFen.Explorer
 				for (int i = 0; i < _columns.Count; i++)
 				{
 					key.SetValue("Column" + i, _columns[i].Width);
-					order[i] = _treeView.Columns.IndexOf(_columns[i]).ToString();
+					order[_treeView.Columns.IndexOf(_columns[i])] = i.ToString();
 					if (i > 0)
 					{
 						// Колонка 0 всегда выравнивается влево

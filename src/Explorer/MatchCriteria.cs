@@ -184,8 +184,7 @@ namespace MiteFen.Explorer
 				if (match.Success)
 				{
 					// Wildcards only take effect for equality tests. For an ordered comparison,
-					// the text is cut at the start of the first wildcard match and compared as a
-					// prefix.
+					// the text is cut at the first wildcard and compared as a prefix.
 					if (_comparison== Comparison.Equals || _comparison== Comparison.NotEquals)
 					{
 						_type = MatchType.MatchRegex;
@@ -193,7 +192,7 @@ namespace MiteFen.Explorer
 					}
 					else
 					{
-						matchString = matchString.Substring(0, match.Index);
+						matchString = matchString.Substring(0, match.Index + match.Length - 1);
 					}
 				}
 				_match = matchString;

@@ -148,6 +148,8 @@ namespace MiteFen.Tests
                 Assert.Equal("A3", counted.DisplayLocation);
                 // A wildcard matches the whole text: no one-character text in B1:B3
                 Assert.Null(Find(Explore(host, "E5", "=COUNTIF(B1:B3,\"?\")").RootElement, "matched cell"));
+                // Cells past the used range are not read, also when the whole range lies past it
+                Assert.Null(Find(Explore(host, "E6", "=COUNTIF(A20:A22,\"\")").RootElement, "matched cell"));
 
                 // No matched cell for a lookup that fails
                 Element failed = Explore(host, "E4", "=VLOOKUP(99,A1:C3,2,FALSE)").RootElement;
