@@ -12,7 +12,7 @@ namespace MiteFen
 	internal partial class AboutForm : Form
 	{
 		private Manager _manager;
-		private bool _licenceDetails;
+		private bool _licenceDetailsShown;
 
 		public AboutForm(Manager manager)
 		{
@@ -20,7 +20,7 @@ namespace MiteFen
 			labelName.Text = "Lormevia Explorer";
 			_manager = manager;
 			labelVersion.Text = "Version " + GL.ApplicationVersion.ToText();
-			_licenceDetails = true;		// Initially licence details is shown as visible - to make the form long enough to host its own controls under labels in any screen resolution
+			_licenceDetailsShown = true;		// Initially licence details is shown as visible - to make the form long enough to host its own controls under labels in any screen resolution
 		}
 
 		private void linkLormevia_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
@@ -103,13 +103,13 @@ namespace MiteFen
 			// Resize only when the state actually changes, so repeated calls don't keep shrinking
 			// or growing the form. Hiding from the initial shown state takes 50 px off the form,
 			// the panel and the Activate button (panel 90 to 40).
-			if (show != _licenceDetails)
+			if (show != _licenceDetailsShown)
 			{
-				int delta = (_licenceDetails ? -1 : 1) * 50;
+				int delta = (_licenceDetailsShown ? -1 : 1) * 50;
 				this.Height += delta;
 				panelLicenceInfo.Height += delta;
 				buttonActivate.Height += delta;
-				_licenceDetails = show;
+				_licenceDetailsShown = show;
 			}
 		}
 

@@ -54,9 +54,9 @@ namespace MiteFen.Maps
 					actionInfo.Value = 0;
 					progress.Report(actionInfo);
 
-					List<MappedRange> maps1 = null;
-					var area1 = Rectangle.Empty;
-					Map map2 = null;
+					List<MappedRange> sheetMaps = null;
+					var mapArea = Rectangle.Empty;
+					Map map = null;
 
 					using (new ExcelState())
 					{
@@ -64,22 +64,22 @@ namespace MiteFen.Maps
 						{
 							for (var i = 0; i < allMaps.Count; i++)
 							{
-								maps1 = allMaps[i];
-								area1 = Rectangle.Empty;
+								sheetMaps = allMaps[i];
+								mapArea = Rectangle.Empty;
 
-								map2 = new Map();
+								map = new Map();
 								
-								foreach (var mr in maps1)
+								foreach (var mr in sheetMaps)
 								{
 									if (!mr.Color.IsEmpty)
 									{
-										Highlighter.Highlight(map2, mr.FastRange, mr.Color, stop);
+										Highlighter.Highlight(map, mr.FastRange, mr.Color, stop);
 
-										if (area1.IsEmpty)
-											area1 = mr.FastRange.Rectangle;
-										else area1 = Rectangle.Union(area1, mr.FastRange.Rectangle);
+										if (mapArea.IsEmpty)
+											mapArea = mr.FastRange.Rectangle;
+										else mapArea = Rectangle.Union(mapArea, mr.FastRange.Rectangle);
 
-										map2.MappedRanges.Add(mr);
+										map.MappedRanges.Add(mr);
 
 										stop.ThrowIfCancellationRequested();
 									}
@@ -91,16 +91,16 @@ namespace MiteFen.Maps
 										progress.Report(actionInfo);
 								}
 
-								if (!area1.IsEmpty)
+								if (!mapArea.IsEmpty)
 								{
 									// The map's range spans the union of every coloured block in
 									// this sheet's results, so Toggle can later find it by
 									// intersection; the first result's range is passed along with
 									// the rectangle.
-									map2.ExcelRange = new FastRange(area1, maps1[0].FastRange).ExcelRange;
+									map.ExcelRange = new FastRange(mapArea, sheetMaps[0].FastRange).ExcelRange;
 
-									_store.Add(map2);
-									map2.StoreConditionalFormats();
+									_store.Add(map);
+									map.StoreConditionalFormats();
 								}
 
 							}
@@ -110,13 +110,13 @@ namespace MiteFen.Maps
 							// On failure the blocks already coloured are still registered, so a
 							// later toggle can remove them; conditional formats are only suspended
 							// when the run was cancelled, not on other errors.
-							if (!area1.IsEmpty && maps1 != null && map2 != null && maps1.Count > 0)
+							if (!mapArea.IsEmpty && sheetMaps != null && map != null && sheetMaps.Count > 0)
 							{
-								map2.ExcelRange = new FastRange(area1, maps1[0].FastRange).ExcelRange;
-								_store.Add(map2);
+								map.ExcelRange = new FastRange(mapArea, sheetMaps[0].FastRange).ExcelRange;
+								_store.Add(map);
 
 								if (e is OperationCanceledException)
-									map2.StoreConditionalFormats();
+									map.StoreConditionalFormats();
 							}
 
 							throw;
@@ -248,7 +248,7 @@ namespace MiteFen.Maps
 
 			// Remove maps whose range is no longer valid because they cannot be intersected
 			{
-				var untitledMaps = new List<Map>();
+				var invalidMaps = new List<Map>();
 
 				foreach (var map in _store)
 					try
@@ -257,9 +257,9 @@ namespace MiteFen.Maps
 						// exists, for example after its sheet was deleted.
 						map.FastRange = new FastRange(map.ExcelRange);
 					}
-					catch { untitledMaps.Add(map); }
+					catch { invalidMaps.Add(map); }
 
-				foreach (var map in untitledMaps)
+				foreach (var map in invalidMaps)
 				{
 					map.RestoreConditionalFormats();
 					Highlighter.RemoveInvalidOwner(map);
