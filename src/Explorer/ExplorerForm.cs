@@ -255,7 +255,7 @@ namespace MiteFen.Explorer
 				_textBox.SelectionColor = Color.Black;
 				_textBox.SelectionFont = new Font(font.FontFamily, font.Size, FontStyle.Regular);
 
-				// Mengatur warna baru
+				// Set the new colours
 				foreach (SelectionPart part in parts)
 				{
 					_textBox.SelectionStart = part.Start;
@@ -314,7 +314,7 @@ namespace MiteFen.Explorer
 					order[_treeView.Columns.IndexOf(_columns[i])] = i.ToString();
 					if (i > 0)
 					{
-						// Колонка 0 всегда выравнивается влево
+						// Column 0 is always left-aligned
 						alignment |= (_columns[i].TextAlign == HorizontalAlignment.Left ? 0 : 1) << (i - 1);
 					}
 				}
@@ -356,7 +356,7 @@ namespace MiteFen.Explorer
 					_columns[i].Width = (int)key.GetValue("Column" + i, _columns[i].Width);
 					if (i > 0)
 					{
-						// Kolom 0 selalu rata kiri
+						// Column 0 is always left-aligned
 						_columns[i].TextAlign = (alignment & (1 << (i - 1))) == 0 ? HorizontalAlignment.Left : HorizontalAlignment.Right;
 					}
 
@@ -384,14 +384,15 @@ namespace MiteFen.Explorer
 				Settings.PreciseEvaluation = _preciseBox.Checked;
 				_treeView.SelectedNode = _treeView.FindNodeByTag(_parser.RootElement);
 
-				// Perbarui nilai seluruh pohon untuk mencerminkan akurasi baru
+				// Refresh the values of the whole tree for the new precision
 				_parser.Process();
 
 				// Process may reset Settings.PreciseEvaluation. The box is then synced with events
 				// off, so this handler does not run again.
 				if (Settings.PreciseEvaluation != _preciseBox.Checked)
 				{
-					// Jika parser memutuskan bahwa tidak dapat menggunakan akurasi tinggi untuk rumus saat ini, centang persegi.
+					// If the parser decided it cannot use precise evaluation for this formula, the check
+					// box is updated to match.
 					_handleEvents = false;
 					_preciseBox.Checked = Settings.PreciseEvaluation;
 					_handleEvents = true;
@@ -447,10 +448,9 @@ namespace MiteFen.Explorer
 					// stays unhandled.
 					if (rangeList.Count > 0)
 					{
-						// 0 stands for precedents and 1 for dependents.
-						int launchType = command == Command.ExplorePrecedents ? 0 : 1;
-						FastRange fileRng = new FastRange(_parser.RootRange);
-						MultiLaunch multi = new MultiLaunch((LaunchType)launchType, rangeList, fileRng);
+						LaunchType launchType = command == Command.ExplorePrecedents ? LaunchType.Precedents : LaunchType.Dependents;
+						FastRange rootRange = new FastRange(_parser.RootRange);
+						MultiLaunch multi = new MultiLaunch(launchType, rangeList, rootRange);
 						Manager.ExecuteCommand(command, this, multi);
 
 						return true;
