@@ -16,7 +16,7 @@ namespace MiteFen {
 		/// This is the index the Color.Empty constructor stores, so an empty Color reads as no
 		/// fill.
 		/// </summary>
-		public bool IsNone { get { return _useIndex && _colorIndex == -4142; } }
+		public bool IsNone { get { return _useIndex && _colorIndex == (int)Microsoft.Office.Interop.Excel.XlColorIndex.xlColorIndexNone; } }
 
 		protected ExcelColor(ExcelColor copy) {
 			_colorIndex = copy._colorIndex;
@@ -26,7 +26,7 @@ namespace MiteFen {
 		}
 		public ExcelColor(Color c) {
 			if (c.IsEmpty) {
-				_colorIndex = -4142;
+				_colorIndex = (int)Microsoft.Office.Interop.Excel.XlColorIndex.xlColorIndexNone;
 				_useIndex = true;
 			}
 			else {

@@ -146,7 +146,7 @@ namespace MiteFen.Maps
                 Double dummy;
                 // A constant that parses as a number or maps to an error value counts as a number;
                 // anything else is text.
-                if (Double.TryParse(formula, NumberStyles.Float, CultureInfo.InvariantCulture, out dummy) || Helpers.CVErrFromString(formula) != 0)
+                if (Double.TryParse(formula, NumberStyles.Float, CultureInfo.InvariantCulture, out dummy) || Helpers.CVErrFromString(formula) != CVErr.None)
                 {
                     return CellType.Number;
                 }
