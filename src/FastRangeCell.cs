@@ -18,10 +18,7 @@ namespace MiteFen
 
         public FastRangeCell(int x, int y)
         {
-            // A struct constructor must assign every field before calling the Offset setter on
-            // this.
-            this._offset = default(Drawing.Point);
-            this.Offset = new Drawing.Point(x, y);
+            this._offset = new Drawing.Point(x, y);
             this.Formula = null;
             this.Value = null;
         }

@@ -535,7 +535,7 @@ namespace MiteFen
                                 // progress form factory, with 5000 here and 2000 for the finder.
                                 LongAction<LongActionForm, ILongActionInfo> explorerAction =
                                     new LongAction<LongActionForm, ILongActionInfo>(
-                                        new Func<LongActionForm>(() => new LongActionForm("Analysing formula...")), 5000);
+                                        () => new LongActionForm("Analysing formula..."), 5000);
 
                                 Parser parser = explorerAction.Run<Parser>((CancellationToken stop, CancellationToken cancel,
                                     IProgress<ILongActionInfo> progress) =>
@@ -561,7 +561,7 @@ namespace MiteFen
                                 // New dependents algorithm
                                 LongAction<FinderForm, FinderProgressInfo> finderAction =
                                     new LongAction<FinderForm, FinderProgressInfo>(
-                                        new Func<FinderForm>(() => new FinderForm(launchParams)), 2000);
+                                        () => new FinderForm(launchParams), 2000);
 
                                 TreeModel model = finderAction.Run<TreeModel>((CancellationToken stop, CancellationToken cancel,
                                     IProgress<FinderProgressInfo> progress) =>

@@ -45,15 +45,14 @@ namespace MiteFen.Dependents {
                 Display = worksheet.Name;
 
                 string name = worksheet.Parent.Name;
-                string _currentWorkbookName = Convert.ToString(model._currentWorkbookName);
-                if (name != _currentWorkbookName) {
+                if (name != model._currentWorkbookName) {
                     Display = "[" + name + "]" + Display;
                 } else {
                     SortOrder = worksheet.Index;
                     // The sheet holding the selection gets SortOrder 0, so its category sorts
                     // ahead of every other sheet in the same workbook. Sheets in other workbooks
                     // keep the default 0 and get a bracketed book-name prefix.
-                    if (SortOrder == Convert.ToInt32(model._currentWorksheetIndex)) {
+                    if (SortOrder == model._currentWorksheetIndex) {
                         SortOrder = 0;
                     }
                 }
@@ -110,12 +109,11 @@ namespace MiteFen.Dependents {
                     Display = "<Cannot access the range>";
                 }  else {
                     RangeDisplayOption displayOption = RangeDisplayOption.ExternalWithBookName;
-                    // The ids are compared as strings. A range on the current sheet is shown
-                    // without sheet or book, one elsewhere in the same book is shown without the
-                    // book, and anything else is shown with its book name.
-                    if (Convert.ToString(model._currentWorksheet.SheetId) == Convert.ToString(frange.SheetId)) {
+                    // A range on the current sheet is shown without sheet or book, one elsewhere in
+                    // the same book is shown without the book, and anything else with its book name.
+                    if (model._currentWorksheet.SheetId == frange.SheetId) {
                         displayOption = RangeDisplayOption.LocalToSheet;
-                    } else if (Convert.ToString(model._currentWorksheet.BookId) == Convert.ToString(frange.BookId)) {
+                    } else if (model._currentWorksheet.BookId == frange.BookId) {
                         displayOption = RangeDisplayOption.LocalToBook;
                     }
 

@@ -347,7 +347,7 @@ namespace MiteFen.Explorer
 
                 if (preciseEvaluation)
                 {
-                    evaluated = (dynamic)_rootCell.Value;
+                    evaluated = _rootCell.Value;
                 }
                 else
                 {
