@@ -524,7 +524,8 @@ namespace MiteFen
                         else if (LicenceOrNag())
                         {
                             // Set precise evaluation to default for a new top-level launch from the selection
-                            if ((parentWindow == null) && (launchParams as SelectionLaunch != null))
+                            bool topLevelSelectionLaunch = (parentWindow == null) && (launchParams as SelectionLaunch != null);
+                            if (topLevelSelectionLaunch)
                             {
                                 Settings.PreciseEvaluation = Settings.DefaultPreciseEvaluation;
                             }
@@ -582,7 +583,7 @@ namespace MiteFen
                             // Only top-level launches from the selection are recorded in history.
                             // Launches from a parent window and multi-launches are not, so Go Back
                             // returns to cells the user picked.
-                            if ((parentWindow == null) && (launchParams as SelectionLaunch != null))
+                            if (topLevelSelectionLaunch)
                             {
                                 // Add the selection to history
                                 History.AddRange((launchParams as SelectionLaunch).Selection);
